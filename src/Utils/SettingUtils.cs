@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 
 namespace AppStore.Utils
 {
@@ -45,22 +46,29 @@ namespace AppStore.Utils
             }
         }
 
+        [DataContract]
         public class Setting
         {
+            [DataMember]
             public string DownloadPath = Files.FILE_DOWNLOAD_DIR_PATH;
 
             //0 安装后删除 1 一周后删除 2 不删除
+            [DataMember]
             public int PackageDel = 1;
 
             //1 自动更新
+            [DataMember]
             public int AutoUpdate = 1;
 
             //0 最小化到托盘 1 退出程序
+            [DataMember]
             public int ClosePath = 0;
 
+            [DataMember]
             public int HasChangeDir = 0;
 
             //设备id
+            [DataMember]
             public string Device = Guid.NewGuid().ToString("N");
         }
     }
