@@ -44,7 +44,7 @@ namespace XamlAnimatedGif
             "SourceUri", typeof(Uri), typeof(AnimationBehavior), new PropertyMetadata(null, OnSourceChanged));
 
         public static readonly DependencyProperty RepeatBehaviorProperty = DependencyProperty.RegisterAttached(
-            "RepeatBehavior", typeof(RepeatBehavior), typeof(AnimationBehavior), new PropertyMetadata(new RepeatBehavior(1), OnSourceChanged));
+            "RepeatBehavior", typeof(RepeatBehavior), typeof(AnimationBehavior), new PropertyMetadata(new RepeatBehavior(1), OnRepeatChanged));
 
         private static readonly DependencyProperty AnimatorProperty = DependencyProperty.RegisterAttached(
             "Animator", typeof(Animator), typeof(AnimationBehavior));
@@ -78,6 +78,12 @@ namespace XamlAnimatedGif
         public static void SetRepeatBehavior(DependencyObject d, RepeatBehavior value) => d.SetValue(RepeatBehaviorProperty, value);
 
         public static Animator GetAnimator(DependencyObject d) => (Animator)d.GetValue(AnimatorProperty);
+
+        //改次数只影响下一次 Play
+        private static void OnRepeatChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            GetAnimator(d)?.SetRepeatBehavior((RepeatBehavior)e.NewValue);
+        }
 
         private static void OnSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -129,6 +135,11 @@ namespace XamlAnimatedGif
             {
                 return 0;
             }
+        }
+
+        internal void SetRepeatBehavior(RepeatBehavior repeat)
+        {
+            TheAnimation.RepeatBehavior = repeat;
         }
 
         public void Play()
