@@ -29,6 +29,7 @@ namespace AppStore.Utils
         private readonly DownloadProgress ProgressCallback;
 
         private Thread DownThread;
+        private volatile bool Running = false;
         //0 下载 1 暂停 2 删除
         private volatile int StopFlag = 0;
 
@@ -48,7 +49,7 @@ namespace AppStore.Utils
 
         public bool IsRun()
         {
-            return DownThread != null && DownThread.IsAlive && StopFlag == 0;
+            return Running && StopFlag == 0;
         }
 
         public void ResetTheDownInfo(string url, string path)
@@ -77,14 +78,15 @@ namespace AppStore.Utils
             {
                 return;
             }
-            if (DownThread != Thread.CurrentThread)
+            //等暂停或删除中的线程结束
+            if (DownThread != null && DownThread != Thread.CurrentThread)
             {
-                DownThread?.Join();
+                DownThread.Join();
             }
             StopFlag = 0;
+            Running = true;
             if (!inThread)
             {
-                DownThread = Thread.CurrentThread;
                 DownloadReal(resume);
                 return;
             }
@@ -120,6 +122,18 @@ namespace AppStore.Utils
         }
 
         private void DownloadReal(bool resume)
+        {
+            try
+            {
+                DownloadWithRetry(resume);
+            }
+            finally
+            {
+                Running = false;
+            }
+        }
+
+        private void DownloadWithRetry(bool resume)
         {
             string tempPath = FilePath + ".tmp";
             if (!resume)

@@ -14,12 +14,14 @@ namespace AppStore.Tests
         private readonly ManualResetEvent Finished = new ManualResetEvent(false);
         private string CompletedPath;
         private long LastSize;
+        private int RetryCount;
 
         private FileDownTask NewTask(string url, string path)
         {
             return new FileDownTask("app", url, path, (tag, file) => { CompletedPath = file; Finished.Set(); }, (tag, size, precent, peace) =>
             {
                 LastSize = size;
+                RetryCount += size == -98 ? 1 : 0;
                 if (size == -100)
                 {
                     Finished.Set();
@@ -75,6 +77,21 @@ namespace AppStore.Tests
             Assert.Equal(-100, LastSize);
             Assert.Null(CompletedPath);
             Assert.False(File.Exists(path));
+        }
+
+        [Fact]
+        public void UnreachableServerIsRetriedThenFails()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            NewTask("http://127.0.0.1:" + port + "/app.cmd", NewPath("app.cmd")).DownloadFile(true, true);
+
+            Assert.True(Finished.WaitOne(20000));
+            Assert.Equal(3, RetryCount);
+            Assert.Equal(-100, LastSize);
         }
 
         [Fact]
