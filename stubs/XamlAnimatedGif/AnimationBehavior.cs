@@ -54,19 +54,9 @@ namespace XamlAnimatedGif
             (d as UIElement)?.AddHandler(AnimationStartedEvent, handler);
         }
 
-        public static void RemoveAnimationStartedHandler(DependencyObject d, AnimationStartedEventHandler handler)
-        {
-            (d as UIElement)?.RemoveHandler(AnimationStartedEvent, handler);
-        }
-
         public static void AddAnimationCompletedHandler(DependencyObject d, AnimationCompletedEventHandler handler)
         {
             (d as UIElement)?.AddHandler(AnimationCompletedEvent, handler);
-        }
-
-        public static void RemoveAnimationCompletedHandler(DependencyObject d, AnimationCompletedEventHandler handler)
-        {
-            (d as UIElement)?.RemoveHandler(AnimationCompletedEvent, handler);
         }
 
         public static Uri GetSourceUri(DependencyObject d) => (Uri)d.GetValue(SourceUriProperty);
