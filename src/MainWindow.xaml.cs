@@ -379,7 +379,13 @@ namespace AppStore
                         SaveUpdateCache(filePath, true, info.versionName);
                         new UpAutoWindow { FilePath = filePath, UpdateInfo = info, Owner = this }.Show();
                     }));
-                }, (tag, size, precent, peace) => { });
+                }, (tag, size, precent, peace) =>
+                {
+                    if (size == -100)
+                    {
+                        Files.Log("升级程序下载失败=====>" + info.versionName);
+                    }
+                });
                 UpdateTask.DownloadFile(true, true);
             }
             else

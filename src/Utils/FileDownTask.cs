@@ -250,6 +250,15 @@ namespace AppStore.Utils
             ProgressCallback(tag, -77, precent, 0);
         }
 
+        //HEAD 请求（跟随跳转）
+        private static HttpWebResponse GetHead(string url)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.Method = "HEAD";
+            request.Timeout = 10000;
+            return (HttpWebResponse)request.GetResponse();
+        }
+
         /// <summary>
         /// 跳转后的真实地址，服务器在 Content-Disposition 给出文件名时以它作为最后一段，失败返回 null
         /// </summary>
@@ -257,10 +266,7 @@ namespace AppStore.Utils
         {
             try
             {
-                var request = (HttpWebRequest)WebRequest.Create(url);
-                request.Method = "HEAD";
-                request.Timeout = 10000;
-                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var response = GetHead(url))
                 {
                     string realUrl = response.ResponseUri.GetLeftPart(UriPartial.Path);
                     string disposition = response.Headers["Content-Disposition"];
@@ -296,10 +302,7 @@ namespace AppStore.Utils
         {
             try
             {
-                var request = (HttpWebRequest)WebRequest.Create(url);
-                request.Method = "HEAD";
-                request.Timeout = 10000;
-                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var response = GetHead(url))
                 {
                     return Math.Max(0, response.ContentLength);
                 }
