@@ -143,6 +143,8 @@ namespace AppStore
         {
             PageClick(false);
             AboutPage.Visibility = Visibility.Collapsed;
+            //网页是原生子窗口，会盖住同一格里的其它页面
+            StoreBrowser.Visibility = sender == StoreTab ? Visibility.Visible : Visibility.Collapsed;
             PageMine.Visibility = sender == MineTab ? Visibility.Visible : Visibility.Collapsed;
             PageSet.Visibility = sender == SetTab ? Visibility.Visible : Visibility.Collapsed;
             DownloadCard.Visibility = sender == DownloadTab ? Visibility.Visible : Visibility.Collapsed;
@@ -243,6 +245,7 @@ namespace AppStore
         public void ShowAboutPage()
         {
             AboutVersion.Text = "版本：V" + ResUtils.GetVersion();
+            StoreBrowser.Visibility = Visibility.Collapsed;
             AboutPage.Visibility = Visibility.Visible;
         }
 
@@ -264,6 +267,7 @@ namespace AppStore
         private void AboutCloseBtn_Click(object sender, RoutedEventArgs e)
         {
             AboutPage.Visibility = Visibility.Collapsed;
+            StoreBrowser.Visibility = StoreTab.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         }
         #endregion
 
@@ -411,8 +415,7 @@ namespace AppStore
             menu.Items.Add("退出", null, (s, e) => ((App)Application.Current).CloseReal());
             TrayIcon = new System.Windows.Forms.NotifyIcon
             {
-                //空白占位图标
-                Icon = System.Drawing.Icon.FromHandle(new System.Drawing.Bitmap(16, 16).GetHicon()),
+                Icon = System.Drawing.SystemIcons.Application,
                 Text = (string)FindResource("AppName"),
                 ContextMenuStrip = menu,
                 Visible = false

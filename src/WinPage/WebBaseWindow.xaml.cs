@@ -45,6 +45,8 @@ namespace AppStore.WinPage
             BookBrowser.CoreWebView2.Settings.IsStatusBarEnabled = false;//底部状态栏
             BookBrowser.CoreWebView2.Settings.AreDevToolsEnabled = !NetWorks.IS_REAL; //开发者工具
             BookBrowser.CoreWebView2.Settings.AreDefaultContextMenusEnabled = !NetWorks.IS_REAL;//右键菜单
+            //浏览器初始化完成后再设置网址
+            Window_Set();
         }
 
         /// <summary>
@@ -56,14 +58,6 @@ namespace AppStore.WinPage
             {
                 DragMove();
             }
-        }
-
-        /// <summary>
-        /// 窗口初始化
-        /// </summary>
-        private void Window_Loaded(object sender, RoutedEventArgs e)
-        {
-            Window_Set();
         }
 
         /// <summary>

@@ -111,7 +111,14 @@ namespace XamlAnimatedGif
             }
             TheAnimation.Duration = time;
             TheAnimation.RepeatBehavior = repeat;
-            TheAnimation.Completed += (s, e) => TheImage.RaiseEvent(new AnimationCompletedEventArgs(TheImage));
+            //已卸载（窗口已关）的 Image 不再发事件
+            TheAnimation.Completed += (s, e) =>
+            {
+                if (TheImage.IsLoaded)
+                {
+                    TheImage.RaiseEvent(new AnimationCompletedEventArgs(TheImage));
+                }
+            };
         }
 
         // GIF 的帧延时，单位 1/100 秒
