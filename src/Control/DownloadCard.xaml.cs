@@ -1116,6 +1116,7 @@ namespace AppStore.Control
         private void UpdateSaves(bool force)
         {
             AppInsUtils.SaveTheDownloadApps(DownloadAppList);
+            Files.SaveTheDownloadFiles(DownloadFiles);
         }
 
         private bool CheckNotShowTime(string tag, int process, int state, bool force, bool canceled)

@@ -124,6 +124,12 @@ public partial class PageSet : UserControl
         };
         if (dialog.ShowDialog() == CommonFileDialogResult.Ok) // 判断是否选择了文件夹  
         {
+            string result = Files.CheckDownloadPath(dialog.FileName);
+            if (result != null)
+            {
+                MessageUtils.ShowMainBox(result);
+                return;
+            }
             DownloadPath.Text = dialog.FileName;
             SettingUtils.TheSettings.DownloadPath = dialog.FileName;
             SettingUtils.TheSettings = SettingUtils.TheSettings;

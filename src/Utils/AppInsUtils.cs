@@ -169,7 +169,11 @@ namespace AppStore.Utils
 
         private static AppInfoRes FindTheApp(string name)
         {
-            return GetTheAppsFromRes().FirstOrDefault(a => a.packageName.Trim().Equals(name));
+            var apps = GetTheAppsFromRes();
+            var maps = TheAppInfoMaps;
+            //安装名称和商店名称不同时，按名称映射的本地名称找
+            return apps.FirstOrDefault(a => a.packageName.Trim().Equals(name))
+                ?? apps.FirstOrDefault(a => maps != null && maps.Any(m => name.Equals(m.packageName) && a.packageName.Trim().Equals(m.localName)));
         }
 
         /// <summary>
@@ -191,9 +195,11 @@ namespace AppStore.Utils
                     return new[] { command.Substring(1, end - 1), args.Length == 0 ? null : args };
                 }
             }
-            if (command.StartsWith("msiexec.exe", StringComparison.OrdinalIgnoreCase))
+            //没有引号带参数的（含 msiexec.exe）在 .exe 后分开
+            int exe = command.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase);
+            if (exe > 0)
             {
-                return new[] { command.Substring(0, 11), command.Substring(11).Trim() };
+                return new[] { command.Substring(0, exe + 4), command.Substring(exe + 5).Trim() };
             }
             return new[] { command, null };
         }

@@ -526,18 +526,24 @@ namespace AppStore.Utils
             return results;
         }
 
+        //多个线程都会保存，同一时间只写一次
+        private static readonly object LockDownloadFiles = new object();
+
         public static void SaveTheDownloadFiles(List<FileCache> list)
         {
             if (list == null)
             {
                 return;
             }
-            if (!Directory.Exists(FILE_DIR_PATH))
+            lock (LockDownloadFiles)
             {
-                Directory.CreateDirectory(FILE_DIR_PATH);
+                if (!Directory.Exists(FILE_DIR_PATH))
+                {
+                    Directory.CreateDirectory(FILE_DIR_PATH);
+                }
+                string jsonStr = Strings.Encode(NetWorks.ObjectToJson(new List<FileCache>(list)));
+                File.WriteAllText(FILE_DOWNLOAD_SAVE_PATH, jsonStr);
             }
-            string jsonStr = Strings.Encode(NetWorks.ObjectToJson(list));
-            File.WriteAllText(FILE_DOWNLOAD_SAVE_PATH, jsonStr);
         }
 
         public static FileCache GetTheFileCache(string path, string version)

@@ -13,7 +13,7 @@ namespace AppStore.Utils
 
         private static RegistryKey GetTheAppKey()
         {
-            RegistryKey software = Registry.CurrentUser.OpenSubKey("SOFTWARE");
+            RegistryKey software = Registry.CurrentUser.OpenSubKey("SOFTWARE", true);
             var subNames = software.GetSubKeyNames();
             if (subNames != null)
                 foreach (var itm in subNames)

@@ -615,7 +615,7 @@ namespace StoreServer
         private string AppBlock(Dictionary<string, object> app)
         {
             return "<div class='app'><img src='" + Url + "/as/file/icon/" + app["appId"] + ".png' width='48' height='48'/>"
-                + "<b>" + app["appName"] + "</b> V" + app["versionNo"] + " " + app["sizeStr"] + "<br/>" + app["appSubtitle"]
+                + "<b><a href='detail.html?appId=" + app["appId"] + "'>" + app["appName"] + "</a></b> V" + app["versionNo"] + " " + app["sizeStr"] + "<br/>" + app["appSubtitle"]
                 + " <button data-name='" + app["appName"] + "' onclick='down(" + app["appId"] + ",this.dataset.name)'>下载</button>"
                 + " <span class='state' data-name='" + app["appName"] + "'></span></div>";
         }

@@ -66,11 +66,25 @@ namespace AppStore.Tests
             Install("Test Quoted", "1.0", "\"C:\\Program Files\\Quoted\\uninstall.exe\" /uninstall /S", "q.exe");
             Install("Test Msi", "1.0", "MsiExec.exe /I{12345678-1234-1234-1234-123456789012}", "m.exe");
             Install("Test Bare", "1.0", "C:\\Bare\\unins000.exe", "b.exe");
+            Install("Test Nsis", "1.0", "C:\\Program Files (x86)\\Nsis\\uninst.exe /S", "n.exe");
 
             Assert.Equal(new[] { "C:\\Program Files\\Quoted\\uninstall.exe", "/uninstall /S" }, AppInsUtils.GetTheUninstallPath("Test Quoted"));
             Assert.Equal(new[] { "MsiExec.exe", "/I{12345678-1234-1234-1234-123456789012}" }, AppInsUtils.GetTheUninstallPath("Test Msi"));
             Assert.Equal(new[] { "C:\\Bare\\unins000.exe", null }, AppInsUtils.GetTheUninstallPath("Test Bare"));
+            Assert.Equal(new[] { "C:\\Program Files (x86)\\Nsis\\uninst.exe", "/S" }, AppInsUtils.GetTheUninstallPath("Test Nsis"));
             Assert.Null(AppInsUtils.GetTheUninstallPath("Test Missing"));
+        }
+
+        [Fact]
+        public void StoreNameFindsTheAppThroughTheNameMapping()
+        {
+            Install("Test Local Name", "1.0", "\"C:\\Local\\uninst.exe\"", "\"C:\\Local\\local.exe\",0");
+            AppInsUtils.TheAppInfoMaps = new List<AppInfoMap> { new AppInfoMap { localName = "Test Local Name", packageName = "Test Store Name" } };
+
+            Assert.Equal(new[] { "C:\\Local\\uninst.exe", null }, AppInsUtils.GetTheUninstallPath("Test Store Name"));
+            Assert.Equal("C:\\Local\\local.exe", AppInsUtils.GetTheStartUpPath("Test Store Name"));
+            Assert.Null(AppInsUtils.GetTheUninstallPath("Test Other Name"));
+            AppInsUtils.TheAppInfoMaps = null;
         }
 
         [Fact]

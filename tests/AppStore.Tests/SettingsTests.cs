@@ -67,6 +67,19 @@ namespace AppStore.Tests
         }
 
         [Fact]
+        public void ClientUpdateValuesAreSavedAndReadBack()
+        {
+            //第一次保存时才建 HKCU\SOFTWARE\HnAppStore
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\HnAppStore", false);
+
+            ResUtils.SaveTheAppValue("UpdateVersion", "9.9.9");
+
+            Assert.Equal("9.9.9", ResUtils.GetTheAppValue("UpdateVersion"));
+            Assert.Null(ResUtils.GetTheAppValue("UpdatePath"));
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\HnAppStore", false);
+        }
+
+        [Fact]
         public void DriveRootIsNotADownloadPath()
         {
             Assert.NotNull(Files.CheckDownloadPath(Path.GetPathRoot(TestEnv.Root)));
