@@ -52,6 +52,8 @@ namespace AppStore.WinPage
             }
             PwdZone.Visibility = PwdTab.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
             CodeZone.Visibility = CodeTab.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+            //自动登录只用于密码登录
+            AutoLoginCheck.Visibility = PwdZone.Visibility;
         }
 
         /// <summary>
@@ -154,11 +156,12 @@ namespace AppStore.WinPage
             }
             //登录成功
             UserUtils.UserInfo = user;
+            bool autoLogin = byPassword && AutoLoginCheck.IsChecked == true;
             UserUtils.SaveLogginInfoByCache(new LogginInfo
             {
                 mobile = mobile,
-                password = byPassword ? PasswordInput.Password : null,
-                LoginSet = AutoLoginCheck.IsChecked == true ? 2 : 1
+                password = autoLogin ? PasswordInput.Password : null,
+                LoginSet = autoLogin ? 2 : 1
             });
             main.UpdateUserInfo();
             if (string.IsNullOrEmpty(user.nickName))
