@@ -2,6 +2,7 @@ using System.IO;
 using System.Reflection;
 using AppStore.NetWork;
 using AppStore.Utils;
+using Microsoft.Win32;
 using Xunit;
 
 namespace AppStore.Tests
@@ -70,13 +71,13 @@ namespace AppStore.Tests
         public void ClientUpdateValuesAreSavedAndReadBack()
         {
             //第一次保存时才建 HKCU\SOFTWARE\HnAppStore
-            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\HnAppStore", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\HnAppStore", false);
 
             ResUtils.SaveTheAppValue("UpdateVersion", "9.9.9");
 
             Assert.Equal("9.9.9", ResUtils.GetTheAppValue("UpdateVersion"));
             Assert.Null(ResUtils.GetTheAppValue("UpdatePath"));
-            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\HnAppStore", false);
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\HnAppStore", false);
         }
 
         [Fact]
