@@ -62,8 +62,17 @@ namespace AppStore
             {
                 AdditionalBrowserArguments = "--disable-features=RendererCodeIntegrity",
             };
-            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, Files.PATH_WEB, options);
-            await StoreBrowser.EnsureCoreWebView2Async(env);
+            try
+            {
+                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, Files.PATH_WEB, options);
+                await StoreBrowser.EnsureCoreWebView2Async(env);
+            }
+            catch (Exception ex)
+            {
+                Files.Log("商店网页初始化失败=====>" + ex.Message);
+                SplashWindow?.CloseWithAlpha();
+                SplashWindow = null;
+            }
         }
 
         private void StoreBrowser_CoreWebView2InitializationCompleted(object sender, CoreWebView2InitializationCompletedEventArgs e)
@@ -72,6 +81,7 @@ namespace AppStore
             {
                 Files.Log("商店网页初始化失败=====>" + e.InitializationException?.Message);
                 SplashWindow?.CloseWithAlpha();
+                SplashWindow = null;
                 return;
             }
             StoreBrowser.CoreWebView2.Settings.IsZoomControlEnabled = false;

@@ -161,9 +161,17 @@ namespace AppStore.WinPage
             new Thread(delegate ()
             {
                 Thread.Sleep(100);
-                var stratPsi = new ProcessStartInfo(Directory.GetCurrentDirectory() + "\\MicrosoftEdgeWebview2Setup.exe") { };
+                var stratPsi = new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory + "MicrosoftEdgeWebview2Setup.exe") { };
                 stratPsi.Verb = "runas";
-                Process.Start(stratPsi).WaitForExit();
+                try
+                {
+                    Process.Start(stratPsi).WaitForExit();
+                }
+                catch
+                {
+                    //拒绝提权或没有安装程序时打开下载页面，装好后继续
+                    DownloadWebView();
+                }
                 while (!CheckWebView())
                 {
                     Thread.Sleep(3000);
