@@ -35,11 +35,11 @@ namespace AppStore.Control
         private List<Thread> CheckInsThreads = new List<Thread>();
         private List<Thread> InstallThreadList = new List<Thread>();
 
-        private bool hasDealProcess = false;
+        private int hasDealProcess = 0;
         private long LastUpDateTicks;
         private long LastTalkDateTicks;
         private bool AppClosing = false;
-        private int LastDealApp = 0;
+        private string LastDealApp = null;
         private long LastDealTick = 0;
         private int PreResumeCount = 0;
 
@@ -114,7 +114,7 @@ namespace AppStore.Control
 
             if (process)
             {
-                if (DateTime.Now.Ticks - LastUpDateTicks < 1500 * 10000L || this.Visibility != Visibility.Visible)
+                if (DateTime.Now.Ticks - LastUpDateTicks < 1500 * 10000L || !this.IsVisible)
                 {
                     return;
                 }
@@ -150,11 +150,11 @@ namespace AppStore.Control
             return null;
         }
 
-        private bool CheckDoubleClick(int appId)
+        private bool CheckDoubleClick(string name)
         {
             Console.WriteLine("CheckAndDoTask===>");
             //1秒防抖
-            if (LastDealApp == appId)
+            if (name.Equals(LastDealApp))
             {
                 long time = (DateTime.Now.Ticks - LastDealTick) / 10000000L;
                 Console.WriteLine("CheckAndDoTask===>" + (time.ToString()));
@@ -165,7 +165,7 @@ namespace AppStore.Control
                 }
             }
             LastDealTick = DateTime.Now.Ticks;
-            LastDealApp = appId;
+            LastDealApp = name;
             return false;
         }
 
@@ -370,6 +370,8 @@ namespace AppStore.Control
                     else if (state == 2)
                     {
                         MessageUtils.ShowMainBox("该应用安装程序正被占用或被其他程序阻止，无法启动安装");
+                        //让出下载位置，显示为出错
+                        DownloadProgress(app.appName, -100, -100, -100);
                         return false;
                     }
                 }
@@ -427,71 +429,75 @@ namespace AppStore.Control
 
         private void RemoveInstallThread(string name, int from)
         {
-            List<Thread> newThreadList = new List<Thread>(InstallThreadList);
-
-            //DealDownloadCompleteThread，杀自己没用
-            foreach (Thread thd in newThreadList)
+            //和 DealDownloadComplete 的添加互斥，否则换上的副本会丢掉新加的
+            lock (lockTaskList)
             {
-                if (thd.Name.Equals(name))
+                List<Thread> newThreadList = new List<Thread>(InstallThreadList);
+
+                //DealDownloadCompleteThread，杀自己没用
+                foreach (Thread thd in newThreadList)
                 {
-                    if (thd.IsAlive && from == 1)
+                    if (thd.Name.Equals(name))
                     {
-                        try
+                        if (thd.IsAlive && from == 1)
                         {
-                            thd.Abort();
+                            try
+                            {
+                                thd.Abort();
+
+                            }
+                            catch
+                            {
+
+                            }
+
 
                         }
-                        catch
-                        {
-
-                        }
-
-
+                        newThreadList.Remove(thd);
+                        break;
                     }
-                    newThreadList.Remove(thd);
-                    break;
                 }
-            }
-            InstallThreadList = newThreadList;
+                InstallThreadList = newThreadList;
 
-            //StartCheckThread
-            newThreadList = new List<Thread>(CheckInsThreads);
+                //StartCheckThread
+                newThreadList = new List<Thread>(CheckInsThreads);
 
-            foreach (Thread thd in newThreadList)
-            {
-                if (thd.Name.Equals(name))
+                foreach (Thread thd in newThreadList)
                 {
-                    if (thd.IsAlive && from == 0)
+                    if (thd.Name.Equals(name))
                     {
-                        try
+                        if (thd.IsAlive && from == 0)
                         {
-                            thd.Abort();
+                            try
+                            {
+                                thd.Abort();
+
+                            }
+                            catch
+                            {
+
+                            }
+
 
                         }
-                        catch
-                        {
-
-                        }
-
-
+                        newThreadList.Remove(thd);
+                        break;
                     }
-                    newThreadList.Remove(thd);
-                    break;
                 }
-            }
-            CheckInsThreads = newThreadList;
+                CheckInsThreads = newThreadList;
 
 
-            List<AppInfo> newInsAppList = new List<AppInfo>(InstallingAppList);
-            foreach (AppInfo app in newInsAppList)
-            {
-                if (app.appName.Equals(name))
+                List<AppInfo> newInsAppList = new List<AppInfo>(InstallingAppList);
+                foreach (AppInfo app in newInsAppList)
                 {
-                    newInsAppList.Remove(app);
-                    break;
+                    if (app.appName.Equals(name))
+                    {
+                        newInsAppList.Remove(app);
+                        break;
+                    }
                 }
+                InstallingAppList = newInsAppList;
             }
-            InstallingAppList = newInsAppList;
         }
 
         public void AbortAllInstallThread()
@@ -520,9 +526,13 @@ namespace AppStore.Control
             });
             thread.IsBackground = true;
             thread.Name = app.appName;
+            //先登记再启动，线程很快结束时才能被移除
+            lock (lockTaskList)
+            {
+                InstallThreadList.Add(thread);
+                InstallingAppList.Add(app);
+            }
             thread.Start();
-            InstallThreadList.Add(thread);
-            InstallingAppList.Add(app);
         }
 
         private void DealDownloadCompleteThread(AppInfo app, string filePath, bool retry = false)
@@ -538,7 +548,10 @@ namespace AppStore.Control
 
             new Thread(() =>
             {
-                ProcessDic.Remove(app.appName);
+                lock (ProcessDic)
+                {
+                    ProcessDic.Remove(app.appName);
+                }
                 Apps.ReportDownload(app.appId, has);
             })
             { IsBackground = true }.Start();
@@ -1008,49 +1021,50 @@ namespace AppStore.Control
             }
 
 
-            if (hasDealProcess && size > 0)
+            //检查和置位一步完成；出异常也要复位，否则之后的进度都被跳过
+            if (Interlocked.Exchange(ref hasDealProcess, 1) == 1 && size > 0)
             {
                 return;
             }
 
-            hasDealProcess = true;
-
-
-
-
-            if (size == -100 && precent < 0)
+            try
             {
-                DealDownloadError(tag);
+                if (size == -100 && precent < 0)
+                {
+                    DealDownloadError(tag);
+                }
+
+                int precentNow = UpdateDownloadData(tag, size, precent, (peace == -100 ? 0 : peace));
+
+                UpdateAppsShow(precentNow != 100 && peace != -100);
+
+                if (precentNow >= 0)
+                {
+                    int state = 1;
+                    if (size == -100)
+                    {
+                        state = 2;
+                    }
+                    else if (size == -55)
+                    {
+                        state = 6;
+                    }
+                    else if (size == -77)
+                    {
+                        state = 2;
+                    }
+                    UpdateCallback(tag, precentNow, state % 10, peace == -100);
+                }
+
+                if (!AppClosing)
+                {
+                    UpdateSaves(precentNow == 100 || size == -100);
+                }
             }
-
-            int precentNow = UpdateDownloadData(tag, size, precent, (peace == -100 ? 0 : peace));
-
-            UpdateAppsShow(precentNow != 100 && peace != -100);
-
-            if (precentNow >= 0)
+            finally
             {
-                int state = 1;
-                if (size == -100)
-                {
-                    state = 2;
-                }
-                else if (size == -55)
-                {
-                    state = 6;
-                }
-                else if (size == -77)
-                {
-                    state = 2;
-                }
-                UpdateCallback(tag, precentNow, state % 10, peace == -100);
+                hasDealProcess = 0;
             }
-
-            if (!AppClosing)
-            {
-                UpdateSaves(precentNow == 100 || size == -100);
-            }
-
-            hasDealProcess = false;
 
         }
 
@@ -1179,9 +1193,13 @@ namespace AppStore.Control
             {
                 return;
             }
-            if (CheckNotShowTime(tag, process, state, force, canceled))
+            //ProcessDic 和 LastTalkDateTicks 多个线程都会改
+            lock (ProcessDic)
             {
-                return;
+                if (CheckNotShowTime(tag, process, state, force, canceled))
+                {
+                    return;
+                }
             }
 
             for (int i = 0; i < DownloadUpdateCallBackList.Count; i++)
@@ -1355,7 +1373,7 @@ namespace AppStore.Control
         {
             Console.WriteLine("DealWebBtnClick 1===>" + name);
 
-            if (CheckDoubleClick(appId))
+            if (CheckDoubleClick(name))
             {
                 return;
             }

@@ -98,22 +98,34 @@ namespace AppStore.Pages
 
 		private void ResetUpAppList(bool refresh, bool checkVisibel)
 		{
-			TheUpAppList.Clear();
+			//建好新表再换上，别的线程正在遍历的旧表不变
+			List<AppInfo> upAppList = new List<AppInfo>();
 			if(TheAppHasData.myApps == null || TheAppHasData.myApps.Count == 0)
 			{
+				TheUpAppList = upAppList;
 				return;
 			}
 			foreach(AppInfo myApp in TheAppHasData.myApps)
 			{
 				if(myApp.updateFlg == 1)
 				{
-					TheUpAppList.Add(myApp);
+					upAppList.Add(myApp);
 				}
 			}
+			TheUpAppList = upAppList;
 		}
 
 		public void DownloadUpdate(string name, int state, int precent, bool canceled)
 		{
+			//回调来自下载和安装线程，Visibility 只能在界面线程读
+			if(!Dispatcher.CheckAccess())
+			{
+				Dispatcher.BeginInvoke(DispatcherPriority.Normal, (ThreadStart)delegate
+				{
+					DownloadUpdate(name, state, precent, canceled);
+				});
+				return;
+			}
 			if(Visibility != Visibility.Collapsed)
 			{
 				if(4 == state || (!canceled && 0 == state))
@@ -164,7 +176,8 @@ namespace AppStore.Pages
 			{
 				return;
 			}
-			TheUnAppList.Clear();
+			//建好新表再换上，同 ResetUpAppList
+			List<AppInfo> unAppList = new List<AppInfo>();
 			List<AppInfoRes> theAppsFromRes = AppInsUtils.GetTheAppsFromRes(includeNoIco: false);
 			foreach(AppInfoRes item in theAppsFromRes)
 			{
@@ -181,7 +194,7 @@ namespace AppStore.Pages
 								{
 									if(theAppInfoMap.localName.Equals(item.packageName) && theAppInfoMap.packageName.Equals(myApp.appName) && (item.HasGetMenu || !string.IsNullOrEmpty(item.StartUp)))
 									{
-										AddIfHasNot(TheUnAppList, myApp, first: true);
+										AddIfHasNot(unAppList, myApp, first: true);
 										isFind = true;
 										break;
 									}
@@ -194,7 +207,7 @@ namespace AppStore.Pages
 							if(!isFind && myApp.appName.Equals(item.packageName) && (item.HasGetMenu || !string.IsNullOrEmpty(item.StartUp)))
 							{
 								myApp.IconType = 0;
-								AddIfHasNot(TheUnAppList, myApp, first: true);
+								AddIfHasNot(unAppList, myApp, first: true);
 								isFind = true;
 								break;
 							}
@@ -202,7 +215,7 @@ namespace AppStore.Pages
 					}
 					if(!isFind && item.iconPath != null && !item.packageName.StartsWith("Microsoft Visual C++"))
 					{
-						AddIfHasNot(TheUnAppList, new AppInfo
+						AddIfHasNot(unAppList, new AppInfo
 						{
 							IconType = 1,
 							appName = item.packageName,
@@ -212,6 +225,7 @@ namespace AppStore.Pages
 					}
 				}
 			}
+			TheUnAppList = unAppList;
 		}
 
 		private void StartTheAppShowThread()
@@ -293,7 +307,8 @@ namespace AppStore.Pages
 						UpdateAllBtn.IsEnabled = TheUpAppList.Count > 0;
 						((MainWindow)Application.Current.MainWindow).MineLoadingEnd();
 					});
-					RefreshListThread = null;
+					//已经换上新的刷新线程时不能清掉它
+					Interlocked.CompareExchange(ref RefreshListThread, null, Thread.CurrentThread);
 				}
 			});
 			RefreshListThread.Name = "AppShow";
@@ -355,19 +370,19 @@ namespace AppStore.Pages
 							{
 								if(theUninstallPath[1].EndsWith("/S"))
 								{
-									theUninstallPath[1] = theUninstallPath[1].Replace("/S", "");
+									theUninstallPath[1] = theUninstallPath[1].Substring(0, theUninstallPath[1].Length - 2);
 								}
 								if(theUninstallPath[1].EndsWith("/s"))
 								{
-									theUninstallPath[1] = theUninstallPath[1].Replace("/s", "");
+									theUninstallPath[1] = theUninstallPath[1].Substring(0, theUninstallPath[1].Length - 2);
 								}
 								if(theUninstallPath[1].EndsWith("-s"))
 								{
-									theUninstallPath[1] = theUninstallPath[1].Replace("-s", "");
+									theUninstallPath[1] = theUninstallPath[1].Substring(0, theUninstallPath[1].Length - 2);
 								}
 								if(theUninstallPath[1].EndsWith("-S"))
 								{
-									theUninstallPath[1] = theUninstallPath[1].Replace("-S", "");
+									theUninstallPath[1] = theUninstallPath[1].Substring(0, theUninstallPath[1].Length - 2);
 								}
 							}
 							processStartInfo.FileName = theUninstallPath[0];
@@ -549,12 +564,14 @@ namespace AppStore.Pages
 					{
 						if(app.updateFlg == 1)
 						{
+							//错开启动：每个应用先等各自的时间
+							int delay = 100 * count++;
 							new Thread((ThreadStart)delegate
 							{
 								try
 								{
+									Thread.Sleep(delay);
 									DealUpAppOP(app.appName, pauseEnable: false);
-									Thread.Sleep(100 * count++);
 								}
 								catch
 								{

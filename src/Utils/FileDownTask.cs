@@ -104,10 +104,10 @@ namespace AppStore.Utils
 
         public void DeleteDownload()
         {
-            if (IsRun())
+            //线程还没退出（包括刚暂停）时也让它删，文件已关闭时这里直接删掉
+            if (Running)
             {
                 StopFlag = 2;
-                return;
             }
             DeleteTemp();
         }
@@ -171,7 +171,8 @@ namespace AppStore.Utils
                     Thread.Sleep(1000);
                     if (StopFlag != 0)
                     {
-                        StopByFlag(precent);
+                        //出错的那次没有返回百分比，按已下载的部分算
+                        StopByFlag(FileSize > 0 && File.Exists(tempPath) ? (int)(new FileInfo(tempPath).Length * 100 / FileSize) : precent);
                         return;
                     }
                 }

@@ -151,6 +151,10 @@ namespace AppStore.Utils
             {
                 return "无权访问该文件夹，请调整文件夹访问权限";
             }
+            catch (IOException e)
+            {
+                return e.Message;
+            }
         }
 
         public static void Savelogs(string cotents)
@@ -281,7 +285,14 @@ namespace AppStore.Utils
         {
             if (Directory.Exists(FILE_TEMP_PATH))
             {
-                Directory.Delete(FILE_TEMP_PATH, true);
+                try
+                {
+                    Directory.Delete(FILE_TEMP_PATH, true);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.Message);
+                }
             }
             if (Directory.Exists(FILE_LOG_DIR_PATH))
             {
@@ -345,7 +356,7 @@ namespace AppStore.Utils
 
         public static bool CheckIsGif(string fileName)
         {
-            return fileName.Contains("gif");
+            return fileName.EndsWith(".gif", StringComparison.OrdinalIgnoreCase);
         }
         public static String GetGifPath(String url)
         {
@@ -552,18 +563,20 @@ namespace AppStore.Utils
             try
             {
                 var hash = System.Security.Cryptography.HashAlgorithm.Create();
-                FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-                string result = BitConverter.ToString(hash.ComputeHash(fileStream));
-                var fileCla = fileStream.Length;
-                fileStream.Close();
-                FileCache cc = new FileCache()
+                using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    Path = path,
-                    Hash = result,
-                    Size = fileCla,
-                    Version = version
-                };
-                return cc;
+                    string result = BitConverter.ToString(hash.ComputeHash(fileStream));
+                    var fileCla = fileStream.Length;
+                    fileStream.Close();
+                    FileCache cc = new FileCache()
+                    {
+                        Path = path,
+                        Hash = result,
+                        Size = fileCla,
+                        Version = version
+                    };
+                    return cc;
+                }
             }
             catch (Exception e)
             {

@@ -13,22 +13,24 @@ namespace AppStore.Utils
 
         private static RegistryKey GetTheAppKey()
         {
-            RegistryKey software = Registry.CurrentUser.OpenSubKey("SOFTWARE", true);
-            var subNames = software.GetSubKeyNames();
-            if (subNames != null)
-                foreach (var itm in subNames)
-                {
-                    if (itm.Equals(APPKEY))
-                    {
-                        return software.OpenSubKey(itm, true);
-                    }
-                }
-            try
+            using (RegistryKey software = Registry.CurrentUser.OpenSubKey("SOFTWARE", true))
             {
-                return software.CreateSubKey(APPKEY);
+                var subNames = software.GetSubKeyNames();
+                if (subNames != null)
+                    foreach (var itm in subNames)
+                    {
+                        if (itm.Equals(APPKEY))
+                        {
+                            return software.OpenSubKey(itm, true);
+                        }
+                    }
+                try
+                {
+                    return software.CreateSubKey(APPKEY);
+                }
+                catch { }
+                return null;
             }
-            catch { }
-            return null;
         }
 
         public static string GetTheAppValue(string key)

@@ -81,6 +81,25 @@ namespace AppStore.Tests
         }
 
         [Fact]
+        public void LockedTempFileDoesNotStopTheStart()
+        {
+            string locked = Files.FILE_TEMP_PATH + "/locked";
+            Directory.CreateDirectory(Files.FILE_TEMP_PATH);
+            File.WriteAllText(locked, "");
+            //root 也删不掉的文件，相当于 Windows 上被占用的文件
+            System.Diagnostics.Process.Start("chattr", "+i " + locked).WaitForExit();
+            try
+            {
+                Files.ClearTempAndLogs();
+                Assert.True(File.Exists(locked));
+            }
+            finally
+            {
+                System.Diagnostics.Process.Start("chattr", "-i " + locked).WaitForExit();
+            }
+        }
+
+        [Fact]
         public void DriveRootIsNotADownloadPath()
         {
             Assert.NotNull(Files.CheckDownloadPath(Path.GetPathRoot(TestEnv.Root)));
