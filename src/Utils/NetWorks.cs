@@ -161,8 +161,8 @@ namespace AppStore.Utils
 
         public static string GetTheHeader()
         {
-            System.DateTime start = new System.DateTime(1970, 1, 1, 8, 0, 0, 0);
-            string timeStr = ((System.DateTime.Now.Ticks - start.Ticks) / 10000).ToString() ?? "";
+            System.DateTime start = new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
+            string timeStr = ((System.DateTime.UtcNow.Ticks - start.Ticks) / 10000).ToString() ?? "";
 
             string appId = "YOUR_APP_SECRET";
             string infoStr = NetInfoStr;
@@ -180,8 +180,8 @@ namespace AppStore.Utils
 
         public static void SetTheHeader(StringContent formContent, WebClient client)
         {
-            System.DateTime start = new System.DateTime(1970, 1, 1, 8, 0, 0, 0);
-            string timeStr = ((System.DateTime.Now.Ticks - start.Ticks) / 10000).ToString() ?? "";
+            System.DateTime start = new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
+            string timeStr = ((System.DateTime.UtcNow.Ticks - start.Ticks) / 10000).ToString() ?? "";
 
             string appId = "YOUR_APP_SECRET";
             string infoStr = NetInfoStr;

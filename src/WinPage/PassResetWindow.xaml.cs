@@ -22,6 +22,14 @@ namespace AppStore.WinPage
         }
 
         /// <summary>
+        /// 关闭时停掉验证码计时器
+        /// </summary>
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            CodeTimer?.Stop();
+        }
+
+        /// <summary>
         /// 网格鼠标左键按住（点击拖动）
         /// </summary>
         private void Grid_MouseMove(object sender, MouseEventArgs e)

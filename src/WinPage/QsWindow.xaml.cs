@@ -50,10 +50,10 @@ namespace AppStore.WinPage
         private void QsInput_TextChanged(object sender, TextChangedEventArgs e)
         {
             QsInputHide.Visibility = QsInput.Text.Length > 0 ? Visibility.Collapsed : Visibility.Visible;
-            //超过13行截断
-            if (QsInput.LineCount == 13)
+            //超过13行截断（粘贴时一次会超过好几行，截到第13行之前）
+            if (QsInput.LineCount >= 13)
             {
-                QsInput.Text = QsInput.Text.Substring(0, QsInput.Text.Length - 1);
+                QsInput.Text = QsInput.Text.Substring(0, QsInput.GetCharacterIndexFromLineIndex(12) - 1);
                 QsInput.SelectionStart = QsInput.Text.Length;
             }
             //禁用滚动条

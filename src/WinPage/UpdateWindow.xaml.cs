@@ -174,9 +174,10 @@ namespace AppStore.WinPage
                 ProgressBtn.Visibility = Visibility.Visible;
                 ConfirmBtn.Visibility = Visibility.Hidden;
 
+                //在界面线程建好任务，取消和进度按钮马上就能用到
+                DownTask = new FileDownTask("up",UpdateInfo.downloadUrl, savaToPath, this.DownloadComplete, this.DownloadProgress);
                 Thread ts = new Thread(new ThreadStart(() =>
                 {
-                    DownTask = new FileDownTask("up",UpdateInfo.downloadUrl, savaToPath, this.DownloadComplete, this.DownloadProgress);
                     DownTask.DownloadFile(true,true);
                 }));
                 ts.Start();
@@ -199,10 +200,10 @@ namespace AppStore.WinPage
             }
             else
             {
+                DownTask = new FileDownTask("up", UpdateInfo.downloadUrl, savaToPath, this.DownloadComplete, this.DownloadProgress);
                 Thread ts = new Thread(new ThreadStart(() =>
                 {
                     FileDownTask.GetAppRealSize(UpdateInfo.downloadUrl);
-                    DownTask = new FileDownTask("up", UpdateInfo.downloadUrl, savaToPath, this.DownloadComplete, this.DownloadProgress);
                     DownTask.DownloadFile(true, true);
                 }));
                 ts.Start();

@@ -60,7 +60,7 @@ namespace AppStore.WinPage
         {
             if (UserNet.UpdateInfo(TheHeadUrl, NickNameLabel.Text) != null)
             {
-                UserUtils.UserInfo.nickName = NickNameInput.Text;
+                UserUtils.UserInfo.nickName = NickNameLabel.Text;
                 if (TheHeadUrl != null)
                 {
                     UserUtils.UserInfo.headImg = TheHeadUrl;
@@ -102,7 +102,7 @@ namespace AppStore.WinPage
             {//退出登录
                 UserUtils.UserInfo = null;
                 LogginInfo saveInfo = UserUtils.LogginInfoSet.info;
-                if(saveInfo.LoginSet == 2)
+                if(saveInfo != null && saveInfo.LoginSet == 2)
                 {//如果之前的状态是自动登录
                     if (CancelAuto.IsChecked.Value)
                     {
