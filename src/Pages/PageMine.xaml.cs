@@ -289,9 +289,9 @@ namespace AppStore.Pages
 						{
 							foreach(AppInfo item in TheUpAppList)
 							{
-								foreach(AppInfo item2 in installApps)
+								foreach(AppInfo installApp in installApps)
 								{
-									if(item.appName.Equals(item2.appName))
+									if(item.appName.Equals(installApp.appName))
 									{
 										item.State = 5;
 										break;
@@ -404,7 +404,7 @@ namespace AppStore.Pages
 									}
 									break;
 								}
-								List<Process> oldProcess2 = Process.GetProcesses().ToList();
+								List<Process> oldProcessNow = Process.GetProcesses().ToList();
 								try
 								{
 									process.WaitForExit();
@@ -422,7 +422,7 @@ namespace AppStore.Pages
 								{
 									break;
 								}
-								process = ProcessUrl.CheckProcessRe(oldProcess2);
+								process = ProcessUrl.CheckProcessRe(oldProcessNow);
 							}
 						}
 						RemoveTheUnAppAndCheck();
@@ -432,9 +432,9 @@ namespace AppStore.Pages
 						ShowErrorWind(appInfo);
 					}
 				}
-				catch(ThreadAbortException ex2)
+				catch(ThreadAbortException ex)
 				{
-					Console.WriteLine(ex2.ToString());
+					Console.WriteLine(ex.ToString());
 				}
 				catch(Win32Exception ex)
 				{
@@ -447,9 +447,9 @@ namespace AppStore.Pages
 				{
 					ShowErrorWind(appInfo);
 				}
-				catch(Exception ex3)
+				catch(Exception ex)
 				{
-					MessageUtils.ShowNetBox(ex3.Message, "错误");
+					MessageUtils.ShowNetBox(ex.Message, "错误");
 					try
 					{
 						Thread.Sleep(1000);
@@ -616,12 +616,12 @@ namespace AppStore.Pages
 
 		private void OpenApp(string name)
 		{
-			bool flag = true;
+			bool started = true;
 			string theStartUpPath = AppInsUtils.GetTheStartUpPath(name.Trim());
 			if(theStartUpPath == null)
 			{
 				MessageUtils.ShowNetBox("没有获取到应用安装路径，启动失败", "错误");
-				flag = false;
+				started = false;
 			}
 			else
 			{
@@ -632,10 +632,10 @@ namespace AppStore.Pages
 				catch(Exception ex)
 				{
 					MessageUtils.ShowNetBox(ex.Message, "错误");
-					flag = false;
+					started = false;
 				}
 			}
-			if(!flag)
+			if(!started)
 			{
 				AppInsUtils.ResetAppTheard();
 			}
@@ -643,20 +643,20 @@ namespace AppStore.Pages
 
 		private void StackPanel_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
 		{
-			bool flag = DateTime.Now.Ticks - LastBtnDownTicks <= 8000000;
-			bool flag2 = LastBtnView == sender;
-			BtnDownSet = (flag && flag2);
-			Console.WriteLine("X downTickCheck==>" + flag + ";viewCheck==>" + flag2);
+			bool downTickCheck = DateTime.Now.Ticks - LastBtnDownTicks <= 8000000;
+			bool viewCheck = LastBtnView == sender;
+			BtnDownSet = (downTickCheck && viewCheck);
+			Console.WriteLine("X downTickCheck==>" + downTickCheck + ";viewCheck==>" + viewCheck);
 			LastBtnView = sender;
 			LastBtnDownTicks = DateTime.Now.Ticks;
 		}
 
 		private void StackPanel_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
 		{
-			bool flag = DateTime.Now.Ticks - LastBtnUpTicks <= 8000000;
-			bool flag2 = LastBtnView == sender;
-			BtnUpSet = (flag && flag2);
-			Console.WriteLine("X upTickCheck==>" + flag + ";viewCheck==>" + flag2);
+			bool upTickCheck = DateTime.Now.Ticks - LastBtnUpTicks <= 8000000;
+			bool viewCheck = LastBtnView == sender;
+			BtnUpSet = (upTickCheck && viewCheck);
+			Console.WriteLine("X upTickCheck==>" + upTickCheck + ";viewCheck==>" + viewCheck);
 			LastBtnUpTicks = DateTime.Now.Ticks;
 			LastBtnView = sender;
 			string name = (string)((Grid)sender).Tag;
