@@ -21,7 +21,7 @@ namespace AppStore.Control
         private BindingList<AppListInfo> DownloadShowAppList = new BindingList<AppListInfo>();
         private List<AppInfo> DownloadAppList;
         private List<AppInfo> InstallingAppList = new List<AppInfo>();
-        private readonly List<AppInfo> WaitinglAppList = new List<AppInfo>();
+        private readonly List<AppInfo> WaitingAppList = new List<AppInfo>();
         private readonly List<AppInfo> DownloadingAppList = new List<AppInfo>();
         private readonly List<FileDownTask> FileDownAllTaskList = new List<FileDownTask>();
 
@@ -104,9 +104,9 @@ namespace AppStore.Control
             { IsBackground = true }.Start();
         }
 
-        public void AddTheCallBack(DownloadUpdate callbakc)
+        public void AddTheCallBack(DownloadUpdate callback)
         {
-            DownloadUpdateCallBackList.Add(callbakc);
+            DownloadUpdateCallBackList.Add(callback);
         }
 
         private void UpdateAppsShow(bool process)
@@ -742,7 +742,7 @@ namespace AppStore.Control
         private bool DelTheTaskAndStartNextByLock(string tag, int reason)
         {
             Console.WriteLine("DelTheTaskAndStartNextByLock ==>" + tag + " === reason " + reason);
-            Console.WriteLine("DelTheTaskAndStartNextByLock FileWaitingList==>" + WaitinglAppList.Count);
+            Console.WriteLine("DelTheTaskAndStartNextByLock FileWaitingList==>" + WaitingAppList.Count);
             if (AppClosing)
             {
                 return false;
@@ -758,11 +758,11 @@ namespace AppStore.Control
                     break;
                 }
             }
-            foreach (AppInfo app in WaitinglAppList)
+            foreach (AppInfo app in WaitingAppList)
             {
                 if (app.appName.Equals(tag))
                 {
-                    WaitinglAppList.Remove(app);
+                    WaitingAppList.Remove(app);
                     break;
                 }
             }
@@ -783,10 +783,10 @@ namespace AppStore.Control
                 }
             }
 
-            if (needStart && WaitinglAppList.Count > 0)
+            if (needStart && WaitingAppList.Count > 0)
             {
-                appNext = WaitinglAppList[0];
-                WaitinglAppList.Remove(appNext);
+                appNext = WaitingAppList[0];
+                WaitingAppList.Remove(appNext);
                 DownloadingAppList.Add(appNext);
 
                 DownloadProgress(appNext.appName, -99, 0, -100);
@@ -1145,10 +1145,10 @@ namespace AppStore.Control
 
             if (state == 1)
             {
-                int preProgree = 0;
+                int preProgress = 0;
                 try
                 {
-                    preProgree = ProcessDic[tag];
+                    preProgress = ProcessDic[tag];
                 }
                 catch
                 {
@@ -1160,10 +1160,10 @@ namespace AppStore.Control
                     {
 
                     }
-                    preProgree = -100;
+                    preProgress = -100;
                 }
                 //根据百分比控制，不是100%的情况
-                if (process != 100 && process - preProgree < 1 && !force)
+                if (process != 100 && process - preProgress < 1 && !force)
                 {
                     return true;
                 }
@@ -1217,14 +1217,14 @@ namespace AppStore.Control
         private void ResumeTheDownload(string name)
         {
             AppInfo downApp = null;
-            int preProgree = 0;
+            int preProgress = 0;
             bool start = false;
             foreach (AppInfo app in DownloadAppList)
             {
                 if (app.appName.Equals(name))
                 {
                     downApp = app;
-                    preProgree = app.upPercent;
+                    preProgress = app.upPercent;
                     break;
                 }
             }
@@ -1234,7 +1234,7 @@ namespace AppStore.Control
             }
             if (start)
             {
-                UpdateCallback(name, preProgree, 1, true);
+                UpdateCallback(name, preProgress, 1, true);
                 UpdateSaves(true);
             }
         }
@@ -1243,12 +1243,12 @@ namespace AppStore.Control
         {
             DelTheTaskAndStartNext(name, 0);
 
-            int preProgree = 100;
+            int preProgress = 100;
             for (int i = 0; i < DownloadAppList.Count; i++)
             {
                 if (DownloadAppList[i].appName.Equals(name))
                 {
-                    preProgree = DownloadAppList[i].upPercent;
+                    preProgress = DownloadAppList[i].upPercent;
                     DownloadAppList[i].State = 2;
                     DownloadAppList[i].PeaceStr = "暂停中";
                     break;
@@ -1257,7 +1257,7 @@ namespace AppStore.Control
 
             UpdateAppsShow(false);
 
-            UpdateCallback(name, preProgree, 2, true);
+            UpdateCallback(name, preProgress, 2, true);
             UpdateSaves(true);
         }
 
@@ -1284,7 +1284,7 @@ namespace AppStore.Control
         {
             new Thread(() =>
             {
-                bool processKiil = false;
+                bool processKill = false;
 
 
 
@@ -1295,7 +1295,7 @@ namespace AppStore.Control
                     if (app.appName.Equals(name))
                     {
 
-                        if (!processKiil)
+                        if (!processKill)
                         {
                             string pathTemp = app.DownLoadPath + ".tmp";
 
@@ -1433,7 +1433,7 @@ namespace AppStore.Control
             else
             {
                 appNext.State = 6;
-                WaitinglAppList.Add(appNext);
+                WaitingAppList.Add(appNext);
             }
             if (appNext.State == 11)
             {
@@ -1556,7 +1556,7 @@ namespace AppStore.Control
                     }
                 }
 
-                foreach (AppInfo app in WaitinglAppList)
+                foreach (AppInfo app in WaitingAppList)
                 {
                     if (app.appName.Equals(appName))
                     {
@@ -1603,7 +1603,7 @@ namespace AppStore.Control
                 else
                 {
                     appCheckOk.State = 6;
-                    WaitinglAppList.Add(appCheckOk);
+                    WaitingAppList.Add(appCheckOk);
                 }
 
                 return appCheckOk;

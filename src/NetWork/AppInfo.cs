@@ -78,7 +78,7 @@ public class AppInfoRes
     [DataMember(Name = "versionNo")]
     public string versionNo;
 
-    public string UnstallPath;
+    public string UninstallPath;
 
     public string StartUp;
 

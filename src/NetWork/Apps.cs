@@ -80,7 +80,7 @@ internal class Apps
             NetWorks.CreateTheNetTask<AppInfoRespond>("sts/appInstall", json, true));
         task.Wait() ;
     }
-    public static UpdateInfo CheckUpgrade(string mobile,string versionName,bool showToat)
+    public static UpdateInfo CheckUpgrade(string mobile,string versionName,bool showToast)
     {
         var checkUpReq = new CheckUpReq
         {
@@ -91,7 +91,7 @@ internal class Apps
         };
         var json = NetWorks.ObjectToJson(checkUpReq);
         var task = Task.Run(() =>
-            NetWorks.CreateTheNetTask<UpdateInfo>("softVersion/checkUpgrade", json, showToat));
+            NetWorks.CreateTheNetTask<UpdateInfo>("softVersion/checkUpgrade", json, showToast));
         task.Wait();
         return task.Result;
     }

@@ -24,11 +24,11 @@ public class UploadNet
     public void Upload(string file, string directory, string name)
     {
         var url =string.Format( NetWorks.BaseUrl + "/as-service/as1.0/third/file/upload?folder={0}&extension={1}", directory, name);
-        var webcilent = new WebClient();
-        NetWorks.SetTheHeader(null, webcilent);
-        webcilent.Credentials = CredentialCache.DefaultCredentials;
-        webcilent.UploadFileCompleted += UploadFileCompletedEventHandler;
-        webcilent.UploadFileAsync(new Uri(url), file);
+        var webClient = new WebClient();
+        NetWorks.SetTheHeader(null, webClient);
+        webClient.Credentials = CredentialCache.DefaultCredentials;
+        webClient.UploadFileCompleted += UploadFileCompletedEventHandler;
+        webClient.UploadFileAsync(new Uri(url), file);
     }
 
 

@@ -38,7 +38,7 @@ namespace AppStore.Pages
 
 		private object LastBtnView = null;
 
-		private bool DoningAllUp = false;
+		private bool DoingAllUp = false;
 
 		private AppHasData TheAppHasData = null;
 
@@ -96,7 +96,7 @@ namespace AppStore.Pages
 			}
 		}
 
-		private void ResetUpAppList(bool refresh, bool checkVisibel)
+		private void ResetUpAppList(bool refresh, bool checkVisible)
 		{
 			//建好新表再换上，别的线程正在遍历的旧表不变
 			List<AppInfo> upAppList = new List<AppInfo>();
@@ -170,9 +170,9 @@ namespace AppStore.Pages
 			}
 		}
 
-		private void ResetUnAppList(bool checkVisibel)
+		private void ResetUnAppList(bool checkVisible)
 		{
-			if(checkVisibel && Visibility != Visibility.Visible)
+			if(checkVisible && Visibility != Visibility.Visible)
 			{
 				return;
 			}
@@ -181,7 +181,7 @@ namespace AppStore.Pages
 			List<AppInfoRes> theAppsFromRes = AppInsUtils.GetTheAppsFromRes(includeNoIco: false);
 			foreach(AppInfoRes item in theAppsFromRes)
 			{
-				if(!item.packageName.Contains(PubDef.AppName) && !item.packageName.Contains("Microsoft Edge") && item.UnstallPath != null && (item.StartUp != null || !item.HasGetMenu))
+				if(!item.packageName.Contains(PubDef.AppName) && !item.packageName.Contains("Microsoft Edge") && item.UninstallPath != null && (item.StartUp != null || !item.HasGetMenu))
 				{
 					bool isFind = false;
 					if(TheAppHasData != null && TheAppHasData.myApps != null)
@@ -265,8 +265,8 @@ namespace AppStore.Pages
 					{
 						return;
 					}
-					ResetUpAppList(refresh: false, checkVisibel: false);
-					ResetUnAppList(checkVisibel: false);
+					ResetUpAppList(refresh: false, checkVisible: false);
+					ResetUnAppList(checkVisible: false);
 					Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (ThreadStart)delegate
 					{
 						PageDataContext.ThePageTabData.UninstallState = 1;
@@ -280,8 +280,8 @@ namespace AppStore.Pages
 				}
 				else
 				{
-					ResetUpAppList(refresh: false, checkVisibel: false);
-					ResetUnAppList(checkVisibel: false);
+					ResetUpAppList(refresh: false, checkVisible: false);
+					ResetUnAppList(checkVisible: false);
 					Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (ThreadStart)delegate
 					{
 						List<AppInfo> installApps = ((MainWindow)Application.Current.MainWindow).DownloadCard.GetInstallApps();
@@ -320,12 +320,12 @@ namespace AppStore.Pages
 		{
 			if(refresh)
 			{
-				DoningAllUp = false;
+				DoingAllUp = false;
 				StartTheAppShowThread();
 			}
 		}
 
-		private bool CheckAppNotUnistall(AppInfo appInfo)
+		private bool CheckAppNotUninstall(AppInfo appInfo)
 		{
 			foreach(AppInfoRes item in AppInsUtils.GetTheAppsFromRes())
 			{
@@ -390,14 +390,14 @@ namespace AppStore.Pages
 						}
 						Process.Start(processStartInfo).WaitForExit();
 						Thread.Sleep(1000);
-						if(CheckAppNotUnistall(appInfo))
+						if(CheckAppNotUninstall(appInfo))
 						{
 							Process process = ProcessUrl.CheckProcessRe(oldProcess);
 							while(process != null)
 							{
 								if((DateTime.Now.Ticks - startTime) / 10000 > 900000)
 								{
-									if(!CheckAppNotUnistall(appInfo))
+									if(!CheckAppNotUninstall(appInfo))
 									{
 										RemoveTheUnAppAndCheck();
 										break;
@@ -413,12 +413,12 @@ namespace AppStore.Pages
 								{
 								}
 								Thread.Sleep(1000);
-								if(!CheckAppNotUnistall(appInfo))
+								if(!CheckAppNotUninstall(appInfo))
 								{
 									break;
 								}
 								Thread.Sleep(1000);
-								if(!CheckAppNotUnistall(appInfo))
+								if(!CheckAppNotUninstall(appInfo))
 								{
 									break;
 								}
@@ -457,7 +457,7 @@ namespace AppStore.Pages
 					catch
 					{
 					}
-					if(Application.Current != null && !CheckAppNotUnistall(appInfo))
+					if(Application.Current != null && !CheckAppNotUninstall(appInfo))
 					{
 						RemoveTheUnAppAndCheck();
 					}
@@ -637,7 +637,7 @@ namespace AppStore.Pages
 			}
 			if(!started)
 			{
-				AppInsUtils.ResetAppTheard();
+				AppInsUtils.ResetAppThread();
 			}
 		}
 

@@ -64,7 +64,7 @@ namespace AppStore.Utils
                             {
                                 packageName = name,
                                 versionNo = key.GetValue("DisplayVersion") as string,
-                                UnstallPath = key.GetValue("UninstallString") as string,
+                                UninstallPath = key.GetValue("UninstallString") as string,
                                 iconPath = key.GetValue("DisplayIcon") as string,
                                 HasGetMenu = menus != null,
                                 StartUp = menus?.FirstOrDefault(m => name.StartsWith(Path.GetFileNameWithoutExtension(m)))
@@ -117,7 +117,7 @@ namespace AppStore.Utils
             StartMenuList = list;
         }
 
-        public static void ResetAppTheard()
+        public static void ResetAppThread()
         {
             new Thread(RefreshTheStartMenuList) { Name = "ResetApps", IsBackground = true }.Start();
         }
@@ -181,7 +181,7 @@ namespace AppStore.Utils
         /// </summary>
         public static string[] GetTheUninstallPath(string name)
         {
-            string command = FindTheApp(name)?.UnstallPath?.Trim();
+            string command = FindTheApp(name)?.UninstallPath?.Trim();
             if (string.IsNullOrEmpty(command))
             {
                 return null;

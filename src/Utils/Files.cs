@@ -14,7 +14,7 @@ namespace AppStore.Utils
 {
     internal class Files
     {
-        public static string FILE_NEW_OWNLOAD_PATH;
+        public static string FILE_NEW_DOWNLOAD_PATH;
         //系统文件夹权限
         private static readonly string PATH_System = Environment.GetFolderPath(Environment.SpecialFolder.System);
 
@@ -73,7 +73,7 @@ namespace AppStore.Utils
         public static void CreateDefaultPath()
         {
             string morepath = Directory.GetDirectoryRoot(FILE_TEMP_PATH);
-            FILE_NEW_OWNLOAD_PATH = morepath + FILE_NEW_DOWNLOAD_DIR;
+            FILE_NEW_DOWNLOAD_PATH = morepath + FILE_NEW_DOWNLOAD_DIR;
 
             var current = Process.GetCurrentProcess();
             PATH_WEB = WEB_CACHE_PATH + PubDef.PATH_WEB_DIR + PubDef.VERSION + DateTime.Now.ToString("MMdd") + current.SessionId.ToString();
@@ -108,7 +108,7 @@ namespace AppStore.Utils
                 if (SettingUtils.TheSettings.HasChangeDir == 0)
                 {
                     SettingUtils.TheSettings.HasChangeDir = 1;
-                    SettingUtils.TheSettings.DownloadPath = FILE_NEW_OWNLOAD_PATH;
+                    SettingUtils.TheSettings.DownloadPath = FILE_NEW_DOWNLOAD_PATH;
                 }
             }
             if (!Directory.Exists(WEB_CACHE_PATH))
@@ -157,13 +157,13 @@ namespace AppStore.Utils
             }
         }
 
-        public static void Savelogs(string cotents)
+        public static void Savelogs(string contents)
         {
             if (Application.Current == null)
             {
                 try
                 {
-                    File.AppendAllText(FILE_LOG_DIR_PATH + "/" + DateTime.Now.ToString("yyyyMMdd") + ".txt", cotents);
+                    File.AppendAllText(FILE_LOG_DIR_PATH + "/" + DateTime.Now.ToString("yyyyMMdd") + ".txt", contents);
                 }
                 catch { }
                 return;
@@ -172,31 +172,31 @@ namespace AppStore.Utils
             {
                 try
                 {
-                    File.AppendAllText(FILE_LOG_DIR_PATH + "/" + DateTime.Now.ToString("yyyyMMdd") + ".txt", cotents);
+                    File.AppendAllText(FILE_LOG_DIR_PATH + "/" + DateTime.Now.ToString("yyyyMMdd") + ".txt", contents);
                 }
                 catch { }
             }));
         }
 
-        public static void SavelogsR(string cotents)
+        public static void SavelogsR(string contents)
         {
             try
             {
-                File.AppendAllText(FILE_LOG_DIR_PATH + "/" + DateTime.Now.ToString("yyyyMMdd") + ".txt", cotents + "\r\n");
+                File.AppendAllText(FILE_LOG_DIR_PATH + "/" + DateTime.Now.ToString("yyyyMMdd") + ".txt", contents + "\r\n");
             }
             catch { }
         }
 
-        public static void Log(string cotents)
+        public static void Log(string contents)
         {
-            if (string.IsNullOrEmpty(cotents))
+            if (string.IsNullOrEmpty(contents))
             {
                 return;
             }
             try
             {
-                Console.WriteLine(cotents);
-                Savelogs(cotents + "\r\n");
+                Console.WriteLine(contents);
+                Savelogs(contents + "\r\n");
             }
             catch { }
         }
@@ -298,8 +298,8 @@ namespace AppStore.Utils
             {
                 try
                 {
-                    var tnamess = Directory.GetFiles(FILE_LOG_DIR_PATH);
-                    foreach (var itm in tnamess)
+                    var logNames = Directory.GetFiles(FILE_LOG_DIR_PATH);
+                    foreach (var itm in logNames)
                     {
                         var dc = File.GetCreationTime(itm);
                         if ((DateTime.Now.Ticks - dc.Ticks) / TimeSpan.TicksPerSecond > 30 * 24 * 3600)
@@ -566,13 +566,13 @@ namespace AppStore.Utils
                 using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     string result = BitConverter.ToString(hash.ComputeHash(fileStream));
-                    var fileCla = fileStream.Length;
+                    var fileLength = fileStream.Length;
                     fileStream.Close();
                     FileCache cc = new FileCache()
                     {
                         Path = path,
                         Hash = result,
-                        Size = fileCla,
+                        Size = fileLength,
                         Version = version
                     };
                     return cc;

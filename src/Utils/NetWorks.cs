@@ -30,7 +30,7 @@ namespace AppStore.Utils
         public static readonly string DevMapUrl = "https://dev.store.example/as/file/appMapping/";
         public static readonly string MapUrl = IS_REAL ? RealMapUrl : DevMapUrl;
 
-        public static void InintSet()
+        public static void InitSet()
         {
             try
             {
@@ -205,18 +205,18 @@ namespace AppStore.Utils
             }
         }
 
-        public static async Task<MessageArrrRes<T>> GetDataArrFrom<T>(string url, string paramss)
+        public static async Task<MessageArrRes<T>> GetDataArrFrom<T>(string url, string paramss)
         {
 
             var formContent = new StringContent(paramss);
             SetTheHeader(formContent, null);
 
-            MessageArrrRes<T> data = null;
+            MessageArrRes<T> data = null;
             try
             {
                 var response = await HttpClientWork.PostAsync(BaseAppUrl + url, formContent);
                 string responseStr = await response.Content.ReadAsStringAsync();
-                data = (MessageArrrRes<T>)JsonToObject(responseStr, new MessageArrrRes<T>());
+                data = (MessageArrRes<T>)JsonToObject(responseStr, new MessageArrRes<T>());
             }
             catch (System.Exception e)
             {
@@ -224,7 +224,7 @@ namespace AppStore.Utils
             }
             if (data == null)
             {
-                data = new MessageArrrRes<T>()
+                data = new MessageArrRes<T>()
                 {
                     code = -100,
                     msg = "网络或服务器异常"
@@ -297,7 +297,7 @@ namespace AppStore.Utils
     }
 
     [DataContract]
-    public class MessageArrrRes<T>
+    public class MessageArrRes<T>
     {
         [DataMember(Name = "code")]
         public int code;

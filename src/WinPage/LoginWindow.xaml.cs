@@ -79,7 +79,7 @@ namespace AppStore.WinPage
             CodeTimer?.Stop();
             CodeTimer = new DispatcherTimer();
             CodeTimer.Interval = new TimeSpan(0, 0, 1);
-            CodeTimer.Tick += new EventHandler(CodeTimerHander);
+            CodeTimer.Tick += new EventHandler(CodeTimerHandler);
             CodeTimer.IsEnabled = true;
             CodeInterval = 60; //间隔60S
             CodeSendBtn.Visibility = Visibility.Hidden;
@@ -92,7 +92,7 @@ namespace AppStore.WinPage
         /// <summary>
         /// 计时器回掉方法
         /// </summary>
-        public void CodeTimerHander(object sender, EventArgs e)
+        public void CodeTimerHandler(object sender, EventArgs e)
         {
             if (CodeInterval == 0)
             {

@@ -86,7 +86,7 @@ namespace AppStore.WinPage
             CodeTimer?.Stop();
             CodeTimer = new DispatcherTimer();
             CodeTimer.Interval = new TimeSpan(0, 0, 1); //时间
-            CodeTimer.Tick += new EventHandler(CodeTimerHander); //回掉方法
+            CodeTimer.Tick += new EventHandler(CodeTimerHandler); //回掉方法
             CodeTimer.IsEnabled = true; //是否启用
             CodeInterval = 60; //间隔60S
                                //设置按钮显示
@@ -100,7 +100,7 @@ namespace AppStore.WinPage
         /// <summary>
         /// 计时器回掉方法
         /// </summary>
-        public void CodeTimerHander(object sender, EventArgs e)
+        public void CodeTimerHandler(object sender, EventArgs e)
         {
             //间隔减少
             if (CodeInterval == 0)

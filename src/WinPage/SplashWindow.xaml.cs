@@ -31,12 +31,12 @@ namespace AppStore.WinPage
             Console.WriteLine("AppStartReal  ======== 1");
             Files.CreateAppDir();
             Console.WriteLine("AppStartReal  ======== 2");
-            NetWorks.InintSet();
+            NetWorks.InitSet();
             Console.WriteLine("AppStartReal  ======== 3");
-            InintLock.Set();
+            InitLock.Set();
         }
         #endregion
-        public static AutoResetEvent InintLock;
+        public static AutoResetEvent InitLock;
         public static AutoResetEvent AnimationLock;
         public static AutoResetEvent GetTheAppsLock;
 
@@ -68,7 +68,7 @@ namespace AppStore.WinPage
 
             Console.WriteLine("S Window_Loaded  ======== 3");
             Console.WriteLine("S Window_Loaded  ======== 4");
-            InintLock = new AutoResetEvent(false);
+            InitLock = new AutoResetEvent(false);
             AnimationLock = new AutoResetEvent(false);
             GetTheAppsLock = new AutoResetEvent(false);
  
@@ -161,11 +161,11 @@ namespace AppStore.WinPage
             new Thread(delegate ()
             {
                 Thread.Sleep(100);
-                var stratPsi = new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory + "MicrosoftEdgeWebview2Setup.exe") { };
-                stratPsi.Verb = "runas";
+                var startPsi = new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory + "MicrosoftEdgeWebview2Setup.exe") { };
+                startPsi.Verb = "runas";
                 try
                 {
-                    Process.Start(stratPsi).WaitForExit();
+                    Process.Start(startPsi).WaitForExit();
                 }
                 catch
                 {
@@ -185,11 +185,11 @@ namespace AppStore.WinPage
         private void CheckWebAndNext()
         {
             Console.WriteLine("S CheckWebAndNext  ======== 1");
-            if (InintLock != null)
+            if (InitLock != null)
             {
-                InintLock.WaitOne();
-                InintLock.Dispose();
-                InintLock = null;
+                InitLock.WaitOne();
+                InitLock.Dispose();
+                InitLock = null;
             }
 
             Console.WriteLine("S CheckWebAndNext  ======== 2");

@@ -38,13 +38,13 @@ namespace AppStore.WinPage
                 }
                 ToastTimer = new DispatcherTimer();
                 ToastTimer.Interval = new TimeSpan(0, 0, 0, 0, toast.Equals("应用关闭中，请稍候...") ? 2000 : 500);
-                ToastTimer.Tick += new EventHandler(CodeTimerHander);
+                ToastTimer.Tick += new EventHandler(CodeTimerHandler);
                 ToastTimer.Start();
                 CodeInterval = 1;
             }));
         }
 
-        public void CodeTimerHander(object sender, EventArgs e)
+        public void CodeTimerHandler(object sender, EventArgs e)
         {
             if (CodeInterval == 0)
             {

@@ -161,10 +161,10 @@ namespace AppStore.WinPage
 
         private void ConfirmBtn_Click(object sender, RoutedEventArgs e)
         {
-            string savaToPath = Files.FILE_DOWNLOAD_DIR_PATH+"/" + this.FindResource("AppName")?.ToString() + "升级程序" + UpdateInfo.versionName + ".exe";
-            if (File.Exists(savaToPath))
+            string saveToPath = Files.FILE_DOWNLOAD_DIR_PATH+"/" + this.FindResource("AppName")?.ToString() + "升级程序" + UpdateInfo.versionName + ".exe";
+            if (File.Exists(saveToPath))
             {
-                DownloadComplete("up", savaToPath);
+                DownloadComplete("up", saveToPath);
                 return;
             }
             if(DownTask == null)
@@ -175,7 +175,7 @@ namespace AppStore.WinPage
                 ConfirmBtn.Visibility = Visibility.Hidden;
 
                 //在界面线程建好任务，取消和进度按钮马上就能用到
-                DownTask = new FileDownTask("up",UpdateInfo.downloadUrl, savaToPath, this.DownloadComplete, this.DownloadProgress);
+                DownTask = new FileDownTask("up",UpdateInfo.downloadUrl, saveToPath, this.DownloadComplete, this.DownloadProgress);
                 Thread ts = new Thread(new ThreadStart(() =>
                 {
                     DownTask.DownloadFile(true,true);
@@ -187,10 +187,10 @@ namespace AppStore.WinPage
 
         private void ProgressBtn_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            string savaToPath = Files.FILE_DOWNLOAD_DIR_PATH + "/" + this.FindResource("AppName")?.ToString() + "升级程序"  + UpdateInfo.versionName + ".exe";
-            if (File.Exists(savaToPath))
+            string saveToPath = Files.FILE_DOWNLOAD_DIR_PATH + "/" + this.FindResource("AppName")?.ToString() + "升级程序"  + UpdateInfo.versionName + ".exe";
+            if (File.Exists(saveToPath))
             {
-                DownloadComplete("up", savaToPath);
+                DownloadComplete("up", saveToPath);
                 return;
             }
             if (DownTask.IsRun())
@@ -200,7 +200,7 @@ namespace AppStore.WinPage
             }
             else
             {
-                DownTask = new FileDownTask("up", UpdateInfo.downloadUrl, savaToPath, this.DownloadComplete, this.DownloadProgress);
+                DownTask = new FileDownTask("up", UpdateInfo.downloadUrl, saveToPath, this.DownloadComplete, this.DownloadProgress);
                 Thread ts = new Thread(new ThreadStart(() =>
                 {
                     FileDownTask.GetAppRealSize(UpdateInfo.downloadUrl);

@@ -48,7 +48,7 @@ namespace AppStore.Tests
 
             var app = AppInsUtils.GetTheAppsFromRes().Single(a => a.packageName == "Test Editor");
             Assert.Equal("2.0.1", app.versionNo);
-            Assert.Equal("\"C:\\Test Editor\\uninst.exe\"", app.UnstallPath);
+            Assert.Equal("\"C:\\Test Editor\\uninst.exe\"", app.UninstallPath);
             Assert.Equal("\"C:\\Test Editor\\editor.exe\",0", app.iconPath);
             Assert.Contains(AppInsUtils.GetTheAppsFromRes(), a => a.packageName == "Test NoIcon");
             Assert.DoesNotContain(AppInsUtils.GetTheAppsFromRes(includeNoIco: false), a => a.packageName == "Test NoIcon");
