@@ -74,15 +74,15 @@ namespace AppStore.Control
                 {
                     this.DownloadFiles = Files.DeleteTheExeFilesByTime(DownloadFiles);
                 }
-                List<AppInfo> command = new List<AppInfo>();
+                List<AppInfo> apps = new List<AppInfo>();
 
                 foreach (AppInfo app in DownloadAppList)
                 {
-                    command.Add(app);
+                    apps.Add(app);
                 }
 
                 //启动下载
-                foreach (AppInfo app in command)
+                foreach (AppInfo app in apps)
                 {
                     if (app.State == 1 || app.State == 11)
                     {
@@ -90,7 +90,7 @@ namespace AppStore.Control
                     }
                 }
 
-                foreach (AppInfo app in command)
+                foreach (AppInfo app in apps)
                 {
                     if (app.State == 6)
                     {
@@ -188,7 +188,7 @@ namespace AppStore.Control
                 app.downloadUrl = res.downloadUrl;
             }
             Console.WriteLine("StartDownloadTask 2===>" + app.appName);
-            bool rr = CreateAndStartDownloadTask(app, res);
+            bool started = CreateAndStartDownloadTask(app, res);
             Console.WriteLine("StartDownloadTask 3===>" + app.appName);
             new Thread(() =>
             {
@@ -196,7 +196,7 @@ namespace AppStore.Control
             })
             { Name = "AppExposure=>" + app.appId.ToString(), IsBackground = true }.Start();
 
-            return rr;
+            return started;
         }
 
         private string CreateFilePath(AppInfo app)
@@ -228,16 +228,16 @@ namespace AppStore.Control
 
             string fileName = "";
 
-            string[] arr = url.Split('/');
-            if (arr.Length > 1 && arr[arr.Length - 1].Length > 5)
+            string[] urlParts = url.Split('/');
+            if (urlParts.Length > 1 && urlParts[urlParts.Length - 1].Length > 5)
             {
                 string[] strs;
-                strs = arr[arr.Length - 1].Split('?');
+                strs = urlParts[urlParts.Length - 1].Split('?');
                 fileName = strs[0];
             }
 
-            string[] arr2 = fileName.Split('.');
-            if (arr2.Length > 1 && arr2[arr2.Length - 1].Length < 4)
+            string[] nameParts = fileName.Split('.');
+            if (nameParts.Length > 1 && nameParts[nameParts.Length - 1].Length < 4)
             {
 
             }
@@ -845,8 +845,8 @@ namespace AppStore.Control
 
         private bool CheckAppReal(AppInfo app, string filePath)
         {
-            bool rr = CheckAppInstalled(app);
-            if (rr)
+            bool installed = CheckAppInstalled(app);
+            if (installed)
             {
                 AppInsUtils.RefreshTheStartMenuList();
                 UpdateCallback(app.appName, 100, 4, true);
@@ -860,7 +860,7 @@ namespace AppStore.Control
             }
 
 
-            return rr;
+            return installed;
 
         }
 

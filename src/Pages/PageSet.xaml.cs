@@ -88,10 +88,10 @@ public partial class PageSet : UserControl
     {
         Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new ThreadStart(() =>
         {
-            var driveC = new DriveInfo(
+            var drive = new DriveInfo(
                 SettingUtils.TheSettings.DownloadPath.Substring(0,
                     1)); //获取驱动器
-            var spaceLong = driveC.AvailableFreeSpace;
+            var spaceLong = drive.AvailableFreeSpace;
             var spaceText = "当前目录所在磁盘分区可用空间：";
             spaceText += spaceLong / (1024 * 1024 * 1024) + "." +
                          ((spaceLong % (1024L * 1024 * 1024) * 100) / (1024 * 1024 * 1024)).ToString("00") + "G";

@@ -164,11 +164,11 @@ namespace AppStore.Utils
             System.DateTime start = new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
             string timeStr = ((System.DateTime.UtcNow.Ticks - start.Ticks) / 10000).ToString() ?? "";
 
-            string appId = "YOUR_APP_SECRET";
+            string appSecret = "YOUR_APP_SECRET";
             string infoStr = NetInfoStr;
             string idStr = "YOUR_ACCESS_ID";
 
-            string strSign = appId + "h-access-id" + idStr + "h-time" + timeStr + "h-info" + infoStr + appId;
+            string strSign = appSecret + "h-access-id" + idStr + "h-time" + timeStr + "h-info" + infoStr + appSecret;
             return ObjectToJson(new HeaderData()
             {
                 infoStr = infoStr,
@@ -183,11 +183,11 @@ namespace AppStore.Utils
             System.DateTime start = new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
             string timeStr = ((System.DateTime.UtcNow.Ticks - start.Ticks) / 10000).ToString() ?? "";
 
-            string appId = "YOUR_APP_SECRET";
+            string appSecret = "YOUR_APP_SECRET";
             string infoStr = NetInfoStr;
             string idStr = "YOUR_ACCESS_ID";
 
-            string strSign = appId + "h-access-id" + idStr + "h-time" + timeStr + "h-info" + infoStr + appId;
+            string strSign = appSecret + "h-access-id" + idStr + "h-time" + timeStr + "h-info" + infoStr + appSecret;
             if (formContent != null)
             {
                 formContent.Headers.Add("h-info", infoStr);

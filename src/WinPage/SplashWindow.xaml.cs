@@ -55,8 +55,8 @@ namespace AppStore.WinPage
             {
                 Top = 10;
                 SplashPage.Height = Height - 60;
-                var with = SplashPage.Height / 2 - SplashLoading.Height + 20;
-                SplashLoading.Margin = new Thickness(0, with, 0, 0);
+                var loadingTop = SplashPage.Height / 2 - SplashLoading.Height + 20;
+                SplashLoading.Margin = new Thickness(0, loadingTop, 0, 0);
             }
 
             Console.WriteLine("S Window_Loaded  ======== 2");

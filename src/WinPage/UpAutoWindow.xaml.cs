@@ -58,9 +58,9 @@ namespace AppStore.WinPage
             HasClick = true;
             try
             {
-                var info2 = new ProcessStartInfo(FilePath) { };
-                info2.Verb = "runas";
-                Process.Start(info2);
+                var startInfo = new ProcessStartInfo(FilePath) { };
+                startInfo.Verb = "runas";
+                Process.Start(startInfo);
             }
             catch
             { }
