@@ -114,7 +114,7 @@ namespace AppStore.Control
 
             if (process)
             {
-                if (DateTime.Now.Ticks - LastUpDateTicks < 1500 * 10000L || !this.IsVisible)
+                if (DateTime.Now.Ticks - LastUpDateTicks < 1500 * TimeSpan.TicksPerMillisecond || !this.IsVisible)
                 {
                     return;
                 }
@@ -156,7 +156,7 @@ namespace AppStore.Control
             //1秒防抖
             if (name.Equals(LastDealApp))
             {
-                long time = (DateTime.Now.Ticks - LastDealTick) / 10000000L;
+                long time = (DateTime.Now.Ticks - LastDealTick) / TimeSpan.TicksPerSecond;
                 Console.WriteLine("CheckAndDoTask===>" + (time.ToString()));
 
                 if (time == 0L)
@@ -614,7 +614,7 @@ namespace AppStore.Control
                         while (processRe != null)
                         {
 
-                            if ((DateTime.Now.Ticks - tickCheckNow) / 10000 > 900000)
+                            if ((DateTime.Now.Ticks - tickCheckNow) / TimeSpan.TicksPerMillisecond > 900000)
                             {
                                 break;
                             }
@@ -909,7 +909,7 @@ namespace AppStore.Control
             Thread checkThread = new Thread(() =>
             {
                 long ticks = DateTime.Now.Ticks;
-                while ((DateTime.Now.Ticks - ticks) / 10000 < 5000 && Application.Current != null)
+                while ((DateTime.Now.Ticks - ticks) / TimeSpan.TicksPerMillisecond < 5000 && Application.Current != null)
                 {
                     if (Application.Current == null)
                     {
@@ -1138,7 +1138,7 @@ namespace AppStore.Control
 
             #region 控制return
             //除了100%，1秒更新一次
-            if (process != 100 && DateTime.Now.Ticks - LastTalkDateTicks < 1000 * 10000L && !force)
+            if (process != 100 && DateTime.Now.Ticks - LastTalkDateTicks < 1000 * TimeSpan.TicksPerMillisecond && !force)
             {
                 return true;
             }

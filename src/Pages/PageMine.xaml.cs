@@ -395,7 +395,7 @@ namespace AppStore.Pages
 							Process process = ProcessUrl.CheckProcessRe(oldProcess);
 							while(process != null)
 							{
-								if((DateTime.Now.Ticks - startTime) / 10000 > 900000)
+								if((DateTime.Now.Ticks - startTime) / TimeSpan.TicksPerMillisecond > 900000)
 								{
 									if(!CheckAppNotUninstall(appInfo))
 									{

@@ -223,7 +223,7 @@ namespace AppStore.Utils
                             StopByFlag(precent);
                             return -1;
                         }
-                        long ms = (DateTime.Now.Ticks - lastTicks) / 10000;
+                        long ms = (DateTime.Now.Ticks - lastTicks) / TimeSpan.TicksPerMillisecond;
                         if (ms >= PROGRESS_INTERVAL && precent < 100)
                         {
                             ProgressCallback(tag, FileSize, precent, (done - lastDone) * 1000 / 1024 / ms);

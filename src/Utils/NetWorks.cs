@@ -162,7 +162,7 @@ namespace AppStore.Utils
         public static string GetTheHeader()
         {
             System.DateTime start = new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
-            string timeStr = ((System.DateTime.UtcNow.Ticks - start.Ticks) / 10000).ToString() ?? "";
+            string timeStr = ((System.DateTime.UtcNow.Ticks - start.Ticks) / System.TimeSpan.TicksPerMillisecond).ToString() ?? "";
 
             string appSecret = "YOUR_APP_SECRET";
             string infoStr = NetInfoStr;
@@ -181,7 +181,7 @@ namespace AppStore.Utils
         public static void SetTheHeader(StringContent formContent, WebClient client)
         {
             System.DateTime start = new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
-            string timeStr = ((System.DateTime.UtcNow.Ticks - start.Ticks) / 10000).ToString() ?? "";
+            string timeStr = ((System.DateTime.UtcNow.Ticks - start.Ticks) / System.TimeSpan.TicksPerMillisecond).ToString() ?? "";
 
             string appSecret = "YOUR_APP_SECRET";
             string infoStr = NetInfoStr;

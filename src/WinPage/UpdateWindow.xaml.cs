@@ -142,7 +142,7 @@ namespace AppStore.WinPage
             }
             if (precent != 100)
             {
-                if (System.DateTime.Now.Ticks - LastUpDateTicks < 1000 * 10 * 1000)
+                if (System.DateTime.Now.Ticks - LastUpDateTicks < TimeSpan.TicksPerSecond)
                 {
                     return;
                 }
