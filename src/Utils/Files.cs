@@ -568,14 +568,13 @@ namespace AppStore.Utils
                     string result = BitConverter.ToString(hash.ComputeHash(fileStream));
                     var fileLength = fileStream.Length;
                     fileStream.Close();
-                    FileCache cc = new FileCache()
+                    return new FileCache()
                     {
                         Path = path,
                         Hash = result,
                         Size = fileLength,
                         Version = version
                     };
-                    return cc;
                 }
             }
             catch (Exception e)

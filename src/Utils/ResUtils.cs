@@ -42,9 +42,9 @@ namespace AppStore.Utils
             }
             var obj = appkey.GetValue(key);
             appkey.Close();
-            if (obj != null && obj is string)
+            if (obj is string value)
             {
-                return (string)obj;
+                return value;
             }
             return null;
         }

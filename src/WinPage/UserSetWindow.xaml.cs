@@ -84,9 +84,9 @@ namespace AppStore.WinPage
                 }
                 foreach (Window win in Application.Current.Windows)
                 {
-                    if (win is MainWindow)
+                    if (win is MainWindow main)
                     {
-                        ((MainWindow)win).UpdateUserInfo();
+                        main.UpdateUserInfo();
                         this.Close();
                     }
                 }
